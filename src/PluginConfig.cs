@@ -5,6 +5,16 @@ using UnityEngine;
 
 namespace CommandItemQueue
 {
+    /// <summary>
+    /// Which view is shown when the scoreboard opens. RememberLast uses LastViewWasQueue.
+    /// </summary>
+    public enum StartView
+    {
+        Scoreboard,
+        ItemQueue,
+        RememberLast
+    }
+
     internal sealed class PluginConfig
     {
         public readonly ConfigEntry<bool> KeepQueueBetweenRuns;

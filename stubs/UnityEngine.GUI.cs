@@ -61,6 +61,9 @@ namespace UnityEngine
 
         // The labels of the last Repaint, in the order they were drawn.
         public static List<DrawnLabel> lastRepaint = new List<DrawnLabel>();
+        // The last texture drawn and where, in screen pixels.
+        public static Texture lastTexture;
+        public static Rect lastTextureRect;
 
         internal static void BeginRepaint()
         {
@@ -98,9 +101,13 @@ namespace UnityEngine
             if (Visible(screen)) drawing.Add(new DrawnLabel { text = text, screenRect = screen });
         }
 
-        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image)
+        {
+            lastTexture = image;
+            lastTextureRect = GUIToScreen(position);
+        }
 
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend = true) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend = true) => DrawTexture(position, image);
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
         {

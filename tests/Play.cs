@@ -44,19 +44,24 @@ namespace CommandItemQueue.Tests
 
         public string All => output.ToString();
 
-        public GUI.DrawnLabel? Label(string start) =>
-            GUI.lastRepaint.Cast<GUI.DrawnLabel?>().LastOrDefault(l => l.Value.text.StartsWith(start));
+        public GUI.DrawnLabel? Label(string start, bool first = false)
+        {
+            var found = GUI.lastRepaint.Cast<GUI.DrawnLabel?>().Where(l => l.Value.text.StartsWith(start));
+            return first ? found.FirstOrDefault() : found.LastOrDefault();
+        }
 
         public bool Shows(string start) => Label(start) != null;
 
         /// <summary>The screen point at the middle of the last label starting with the text.</summary>
-        public string At(string start)
+        public string At(string start, bool first = false)
         {
-            var r = (Label(start) ?? throw new InvalidOperationException("Not on screen: " + start)).screenRect;
+            // Moves the pointer away first, so no tooltip covers the screen.
+            host.Execute("move 0 0");
+            var r = (Label(start, first) ?? throw new InvalidOperationException("Not on screen: " + start)).screenRect;
             return $"{r.x + r.width / 2f:0} {r.y + r.height / 2f:0}";
         }
 
-        public string Click(string start, string button = "left") => Do($"click {At(start)} {button}");
+        public string Click(string start, string button = "left", bool first = false) => Do($"click {At(start, first)} {button}");
 
         /// <summary>A run with the Item Queue tab open.</summary>
         public void OpenQueue()
@@ -66,6 +71,10 @@ namespace CommandItemQueue.Tests
         }
 
         public GroupQueue Queue(string key) => Plugin.Queues.Get(key);
+
+        /// <summary>The queue's entries as "Name*count", comma-separated.</summary>
+        public string Entries(string key) =>
+            string.Join(",", Queue(key).Entries.Select(e => PickupGroups.DisplayName(e.Pickup) + "*" + e.Count));
 
         public void Dispose()
         {

@@ -23,6 +23,7 @@ namespace CommandItemQueue
 
         public static void TryRegister(PluginConfig cfg, string pluginLocation)
         {
+            registered = false;
             if (!Chainloader.PluginInfos.ContainsKey(RiskOfOptionsGUID)) return;
             try
             {

@@ -27,17 +27,13 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
@@ -81,8 +77,7 @@ namespace BepInEx.Bootstrap
 
             foreach (var type in types)
             {
-                var info = PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID];
-                info.Instance = (BaseUnityPlugin)new GameObject(info.Metadata.Name).AddComponent(type);
+                new GameObject(type.GetCustomAttribute<BepInPlugin>().Name).AddComponent(type);
             }
         }
     }
@@ -154,16 +149,14 @@ namespace BepInEx.Configuration
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
         public abstract Type SettingType { get; }
 
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, ConfigDescription description, object defaultValue)
+        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, ConfigDescription description)
         {
             ConfigFile = file;
             Definition = definition;
             Description = description;
-            DefaultValue = defaultValue;
         }
 
         public string GetSerializedValue()
@@ -194,10 +187,8 @@ namespace BepInEx.Configuration
     {
         private T value;
 
-        public event EventHandler SettingChanged;
-
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, description, defaultValue)
+            : base(file, definition, description)
         {
             value = defaultValue;
         }
@@ -211,7 +202,6 @@ namespace BepInEx.Configuration
                 if (Equals(this.value, clamped)) return;
                 this.value = clamped;
                 ConfigFile.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 

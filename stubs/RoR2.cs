@@ -64,8 +64,6 @@ namespace RoR2
             entries.Add(def);
             return def;
         }
-
-        public static void Clear() => entries.Clear();
     }
 
     public class ItemDef : ScriptableObject

@@ -73,8 +73,6 @@ namespace UnityEngine
     {
         public GameObject gameObject;
 
-        public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
-
         // The stand-in keeps no hierarchy: the children are the object itself.
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component
         {
@@ -232,7 +230,6 @@ namespace UnityEngine
         private void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
 
         public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
 
         // Reads the picture's size from a PNG header; the stand-in keeps no pixel data of it.

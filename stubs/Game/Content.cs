@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using RoR2;
 using UnityEngine;
 
@@ -19,7 +20,7 @@ namespace Game
         public static void Load(string path)
         {
             // The catalogs are the game's for the whole process; they are filled once.
-            if (PickupCatalog.allPickups.GetEnumerator().MoveNext()) return;
+            if (PickupCatalog.allPickups.Any()) return;
             foreach (var raw in File.ReadAllLines(path))
             {
                 var line = raw.Trim();

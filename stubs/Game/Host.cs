@@ -81,10 +81,9 @@ namespace Game
             foreach (var hud in HUD.readOnlyInstanceList) hud.scoreboardPanel.SetActive(Input.GetKey(KeyCode.Tab));
             foreach (var behaviour in Behaviours()) Call(behaviour, "Update");
 
-            queued.Add(new UnityEngine.Event { type = EventType.Repaint });
+            Queue(EventType.Repaint);
             foreach (var ev in queued)
             {
-                ev.screenPosition = ev.type == EventType.Repaint ? mouse : ev.screenPosition;
                 UnityEngine.Event.current = ev;
                 foreach (var behaviour in Behaviours())
                     if (ev.type != EventType.Used) Call(behaviour, "OnGUI");

@@ -39,7 +39,9 @@ namespace CommandItemQueue
             var current = FindPanel();
             if (!current) return;
             // Hides only the content, so the scoreboard itself stays open.
-            var group = current.GetComponent<CanvasGroup>() ?? current.AddComponent<CanvasGroup>();
+            // Unity's bool check, not ??, because a destroyed component is not a C# null.
+            var group = current.GetComponent<CanvasGroup>();
+            if (!group) group = current.AddComponent<CanvasGroup>();
             group.alpha = hidden ? 0f : 1f;
         }
 

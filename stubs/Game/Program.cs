@@ -18,7 +18,15 @@ namespace Game
             while ((line = Console.ReadLine()) != null)
             {
                 Console.WriteLine("> " + line);
-                if (!host.Execute(line)) return;
+                try
+                {
+                    if (!host.Execute(line)) return;
+                }
+                catch (Exception e)
+                {
+                    // A mistyped command (an unknown key, a missing number) ends only that command.
+                    Console.WriteLine("Command failed: " + (e.InnerException ?? e).Message);
+                }
             }
         }
     }

@@ -212,8 +212,9 @@ namespace BepInEx.Configuration
     // A file of "[Section]" headers and "Key = value" lines, written back whenever a value changes.
     public class ConfigFile
     {
-        private readonly Dictionary<string, string> saved = new Dictionary<string, string>();
-        private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
+        // Both keyed by (section, key); entries keep the order they were bound in.
+        private readonly Dictionary<(string, string), string> saved = new Dictionary<(string, string), string>();
+        private readonly Dictionary<(string, string), ConfigEntryBase> entries = new Dictionary<(string, string), ConfigEntryBase>();
 
         public string ConfigFilePath { get; }
 
@@ -229,7 +230,7 @@ namespace BepInEx.Configuration
                 else if (line.Length > 0 && !line.StartsWith("#") && line.Contains('='))
                 {
                     var split = line.IndexOf('=');
-                    saved[section + "\n" + line.Substring(0, split).Trim()] = line.Substring(split + 1).Trim();
+                    saved[(section, line.Substring(0, split).Trim())] = line.Substring(split + 1).Trim();
                 }
             }
         }
@@ -239,12 +240,11 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
-            foreach (var existing in entries)
-                if (existing.Definition.Section == section && existing.Definition.Key == key) return (ConfigEntry<T>)existing;
+            if (entries.TryGetValue((section, key), out var existing)) return (ConfigEntry<T>)existing;
 
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, description);
-            entries.Add(entry);
-            if (saved.TryGetValue(section + "\n" + key, out var text))
+            entries[(section, key)] = entry;
+            if (saved.TryGetValue((section, key), out var text))
             {
                 try { entry.SetSerializedValue(text); }
                 catch (Exception) { }
@@ -257,7 +257,7 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var lines = new List<string>();
-            foreach (var group in entries.GroupBy(e => e.Definition.Section))
+            foreach (var group in entries.Values.GroupBy(e => e.Definition.Section))
             {
                 lines.Add("[" + group.Key + "]");
                 foreach (var entry in group)
@@ -265,19 +265,14 @@ namespace BepInEx.Configuration
                     lines.Add("");
                     lines.Add("## " + entry.Description?.Description?.Replace("\n", " "));
                     lines.Add(entry.Definition.Key + " = " + entry.GetSerializedValue());
-                    saved[group.Key + "\n" + entry.Definition.Key] = entry.GetSerializedValue();
                 }
 
                 lines.Add("");
             }
 
             // Values read from the file that no entry has bound yet are kept.
-            foreach (var pair in saved)
-            {
-                var parts = pair.Key.Split('\n');
-                if (!entries.Any(e => e.Definition.Section == parts[0] && e.Definition.Key == parts[1]))
-                    lines.AddRange(new[] { "[" + parts[0] + "]", parts[1] + " = " + pair.Value, "" });
-            }
+            foreach (var pair in saved.Where(p => !entries.ContainsKey(p.Key)))
+                lines.AddRange(new[] { "[" + pair.Key.Item1 + "]", pair.Key.Item2 + " = " + pair.Value, "" });
 
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
             File.WriteAllLines(ConfigFilePath, lines);

@@ -123,10 +123,12 @@ namespace RoR2
         {
             var def = PickupCatalog.GetPickupDef(index);
             if (def == null || !Run.instance) return null;
-            string GroupOf(PickupDef d) =>
-                d.itemIndex != ItemIndex.None ? "item " + (int)ItemCatalog.GetItemDef(d.itemIndex).tier
-                : d.equipmentIndex != EquipmentIndex.None ? $"equipment {EquipmentCatalog.GetEquipmentDef(d.equipmentIndex).isLunar} {EquipmentCatalog.GetEquipmentDef(d.equipmentIndex).isBoss}"
-                : null;
+            string GroupOf(PickupDef d)
+            {
+                if (d.itemIndex != ItemIndex.None) return "item " + (int)ItemCatalog.GetItemDef(d.itemIndex).tier;
+                var equipment = EquipmentCatalog.GetEquipmentDef(d.equipmentIndex);
+                return equipment ? $"equipment {equipment.isLunar} {equipment.isBoss}" : null;
+            }
             var group = GroupOf(def);
             if (group == null) return null;
             return PickupCatalog.entries.Where(d => GroupOf(d) == group && Run.instance.IsPickupAvailable(d.pickupIndex))

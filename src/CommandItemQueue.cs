@@ -332,10 +332,11 @@ internal sealed class QueueManager
         return build;
     }
 
-    // Returns how many entries could not be resolved to a pickup.
-    public int Apply(BuildData build)
+    // Returns how many entries could not be resolved to a pickup. Without replace, the build is
+    // added onto the current queues.
+    public int Apply(BuildData build, bool replace = true)
     {
-        ClearAll();
+        if (replace) ClearAll();
         int missing = 0;
         foreach (KeyValuePair<string, List<BuildEntry>> pair in build.Queues)
         {

@@ -90,7 +90,7 @@ namespace CommandItemQueue
                 var auto = Builds.GetAutoLoadBuild();
                 if (auto != null)
                 {
-                    Queues.Apply(auto);
+                    Queues.Apply(auto, false);
                     Log.Info("Auto-loaded build '" + auto.Name + "'.");
                 }
             }

@@ -86,6 +86,7 @@ namespace CommandItemQueue.Tests
             play.Plugin.Builds.SetAutoLoad(build, true);
             Assert.Contains("Auto-loaded build 'Auto'", play.Do("run Hunter"));
             Assert.Equal(2, play.Queue("item:Tier3Def").TotalCount);
+            Assert.Equal("Sharp Lens*1", play.Entries("item:Tier1Def"));
         }
 
         [Fact]
@@ -240,6 +241,7 @@ namespace CommandItemQueue.Tests
             play.Do("move 0 0");
             play.Click("Load");
             Assert.True(play.Shows("Loaded 'Old' (1 unknown items skipped)."));
+            Assert.Equal("Sharp Lens*1", play.Entries("item:Tier1Def"));
 
             play.Click("Delete");
             play.Click("Sure?");

@@ -14,15 +14,15 @@ namespace CommandItemQueue
             // The picker or its prompt may be gone by the time Update runs.
             if (disabled || !picker || !IsQueueablePicker(picker.gameObject.name)) return;
             if (!(PromptField.GetValue(picker) as UnityEngine.Object)) return;
+            if (!ReadOptions(picker, out var pickups, out var available)) return;
+            // Offered pickups count as available, and new "other:" categories are found here,
+            // also when the manual pick key skips the queue.
+            PickupGroups.LearnFromOptions(pickups);
             if (CommandItemQueuePlugin.Cfg.ManualPickKey.Value.IsPressed())
             {
                 Log.Info("Manual pick key held - the queue is skipped for this cube.");
                 return;
             }
-
-            if (!ReadOptions(picker, out var pickups, out var available)) return;
-            // Offered pickups count as available, and new "other:" categories are found here.
-            PickupGroups.LearnFromOptions(pickups);
 
             var queues = CommandItemQueuePlugin.Instance.Queues;
             var tried = new HashSet<string>();

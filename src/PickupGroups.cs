@@ -132,6 +132,9 @@ namespace CommandItemQueue
         public static void LearnFromOptions(IList<PickupIndex> offered)
         {
             if (offered == null) return;
+            // A cube of a new run drops the last run's offers before recording its own, even when
+            // no GetAll has run in this run yet.
+            if (lastRun != Run.instance) Rebuild();
             bool newDiscovery = false;
             foreach (var pickup in offered)
             {

@@ -23,9 +23,10 @@ namespace CommandItemQueue.Tests
             using var play = new Play();
             play.Do("run Hunter", "down LeftAlt");
             play.Queue("item:Tier1Def").Add(P("Lens"));
-            Assert.Contains("The chooser is open", play.Do("cube CommandCube Tier1Def"));
+            Assert.Contains("The chooser is open", play.Do("cube CommandCube Tier1Def LunarCoin.Coin0"));
             Assert.Contains("Chosen: ItemIndex.Boots", play.Do("choose 1"));
             Assert.Equal("Sharp Lens*1", play.Entries("item:Tier1Def"));
+            Assert.Equal("other:LunarCoin", CommandItemQueuePlugin.Cfg.DiscoveredCategories.Value);
         }
 
         [Fact]

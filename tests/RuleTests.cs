@@ -220,6 +220,8 @@ namespace CommandItemQueue.Tests
             Assert.DoesNotContain(locket, PickupGroups.Find("item:Tier2Def").Available);
             PickupGroups.LearnFromOptions(new[] { locket });
             Assert.Contains(locket, PickupGroups.Find("item:Tier2Def").Available);
+            play.Do("run Hunter", "cube CommandCube Locket Feather");
+            Assert.Contains(locket, PickupGroups.Find("item:Tier2Def").Available);
             play.Do("run Hunter");
             Assert.DoesNotContain(locket, PickupGroups.Find("item:Tier2Def").Available);
         }

@@ -29,8 +29,7 @@ namespace RiskOfOptions.OptionConfigs
 {
     public class SliderConfig
     {
-        public float min;
-        public float max = 100f;
+        public float min, max;
     }
 }
 
@@ -60,8 +59,6 @@ namespace RiskOfOptions.Options
 
     public class SliderOption : BaseOption
     {
-        public readonly SliderConfig config;
-
-        public SliderOption(ConfigEntry<float> entry, SliderConfig config) : base(entry) { this.config = config; }
+        public SliderOption(ConfigEntry<float> entry, SliderConfig config) : base(entry) { }
     }
 }

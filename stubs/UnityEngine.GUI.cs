@@ -61,7 +61,7 @@ namespace UnityEngine
 
         // The labels of the last Repaint, in the order they were drawn.
         public static List<DrawnLabel> lastRepaint = new List<DrawnLabel>();
-        // The last texture drawn and where, in screen pixels.
+        // The last texture drawn in this Repaint and where, in screen pixels.
         public static Texture lastTexture;
         public static Rect lastTextureRect;
 
@@ -69,6 +69,7 @@ namespace UnityEngine
         {
             drawing = new List<DrawnLabel>();
             lastRepaint = drawing;
+            lastTexture = null;
         }
 
         internal static Vector2 ScreenToGUI(Vector2 screen)

@@ -264,18 +264,15 @@ namespace CommandItemQueue.Tests
         {
             using var play = new Play();
             play.OpenQueue();
-            play.Do("move 500 600");
+            play.Do("wait 1", "move 500 600");
+            var image = (Image)LocalUserManager.GetFirstLocalUser().eventSystem.cursorIndicatorController;
+            Assert.Same(image.sprite.texture, GUI.lastTexture);
+            Assert.Equal(new Rect(500, 600, 24, 24).ToString(), GUI.lastTextureRect.ToString());
+
+            image.sprite = null;
+            play.Do("wait 1");
             Assert.Equal(new Rect(500, 600, 32, 32).ToString(), GUI.lastTextureRect.ToString());
             Assert.Equal(32, GUI.lastTexture.width);
-
-            var image = new GameObject("Cursor").AddComponent<Image>();
-            image.sprite = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), default);
-            image.rectTransform = image.gameObject.AddComponent<RectTransform>();
-            image.rectTransform.worldRect = new Rect(100, 980, 40, 50);
-            LocalUserManager.GetFirstLocalUser().eventSystem.cursorIndicatorController = image;
-            play.Do("wait 1");
-            Assert.Same(image.sprite.texture, GUI.lastTexture);
-            Assert.Equal(new Rect(100, 50, 40, 50).ToString(), GUI.lastTextureRect.ToString());
         }
 
         [Fact]

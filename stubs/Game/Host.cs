@@ -15,6 +15,7 @@ using RiskOfOptions;
 using RoR2;
 using RoR2.UI;
 using UnityEngine;
+using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace Game
@@ -22,11 +23,14 @@ namespace Game
     public sealed class Host
     {
         private const float FrameSeconds = 1f / 60f;
+        private const float CursorSize = 24f;
 
         private readonly TextWriter output;
         private readonly List<UnityEngine.Event> queued = new List<UnityEngine.Event>();
         private Vector2 mouse;
         private PickupPickerController picker;
+        // The game's cursor: an image on a screen-space overlay canvas that follows the mouse.
+        private Image cursor;
         private string lastBoard = "closed";
 
         public Host(string catalogPath, string configPath, bool riskOfOptions, TextWriter output)
@@ -37,6 +41,8 @@ namespace Game
             Paths.ConfigPath = configPath;
             Input.held.Clear();
             ModSettingsManager.options.Clear();
+            ModSettingsManager.description = null;
+            ModSettingsManager.icon = null;
             var assemblies = new List<Assembly> { typeof(CommandItemQueue.CommandItemQueuePlugin).Assembly };
             // Risk of Options counts as loaded only when its plug-in is among those started.
             if (riskOfOptions) assemblies.Insert(0, typeof(RiskOfOptionsPlugin).Assembly);
@@ -79,6 +85,8 @@ namespace Game
         {
             Time.unscaledTime += FrameSeconds;
             foreach (var hud in HUD.readOnlyInstanceList) hud.scoreboardPanel.SetActive(Input.GetKey(KeyCode.Tab));
+            // World rectangles run up from the bottom of the screen; the mouse is the top left corner.
+            if (cursor) cursor.rectTransform.worldRect = new Rect(mouse.x, UnityEngine.Screen.height - mouse.y - CursorSize, CursorSize, CursorSize);
             foreach (var behaviour in Behaviours()) Call(behaviour, "Update");
 
             Queue(EventType.Repaint);
@@ -109,7 +117,13 @@ namespace Game
             var body = new GameObject("Body").AddComponent<CharacterBody>();
             body.displayName = survivor;
             LocalUserManager.localUsers.Clear();
-            LocalUserManager.localUsers.Add(new LocalUser { cachedBody = body, eventSystem = new GameObject("EventSystem").AddComponent<MPEventSystem>() });
+            var eventSystem = new GameObject("EventSystem").AddComponent<MPEventSystem>();
+            LocalUserManager.localUsers.Add(new LocalUser { cachedBody = body, eventSystem = eventSystem });
+            cursor = new GameObject("Cursor").AddComponent<Image>();
+            cursor.canvas = cursor.gameObject.AddComponent<Canvas>();
+            cursor.rectTransform = cursor.gameObject.AddComponent<RectTransform>();
+            cursor.sprite = Sprite.Create(new Texture2D((int)CursorSize, (int)CursorSize), new Rect(0f, 0f, CursorSize, CursorSize), new Vector2(0f, 1f));
+            eventSystem.cursorIndicatorController = cursor;
             new GameObject("HUD").AddComponent<HUD>();
 
             RunArtifactManager.instance = new GameObject("RunArtifactManager").AddComponent<RunArtifactManager>();
@@ -127,7 +141,7 @@ namespace Game
         {
             if (!Run.instance) { output.WriteLine("[game] No run."); return; }
             foreach (var go in Object.FindObjectsOfType<GameObject>())
-                if (go.name is "Run" or "HUD" or "RunArtifactManager" or "Body" or "EventSystem") Object.Destroy(go);
+                if (go.name is "Run" or "HUD" or "RunArtifactManager" or "Body" or "EventSystem" or "Cursor") Object.Destroy(go);
             LocalUserManager.localUsers.Clear();
             output.WriteLine("[game] Run ended.");
             Frame();
@@ -231,10 +245,16 @@ namespace Game
                 if (i + 1 < labels.Count && Math.Abs(next.width - labels[i].screenRect.width) < 0.5f && next.x < labels[i].screenRect.x) continue;
                 output.WriteLine($"{labels[i].screenRect} {labels[i].text.Replace("\n", "\\n")}");
             }
+
+            if (GUI.lastTexture)
+                output.WriteLine($"{GUI.lastTextureRect} [texture {GUI.lastTexture.width} x {GUI.lastTexture.height}: " +
+                                 (cursor && GUI.lastTexture == cursor.sprite.texture ? "the game's cursor]" : "not the game's cursor]"));
         }
 
         private void Options()
         {
+            if (ModSettingsManager.description != null) output.WriteLine("Description: " + ModSettingsManager.description);
+            if (ModSettingsManager.icon) output.WriteLine($"Icon: {ModSettingsManager.icon.texture.width} x {ModSettingsManager.icon.texture.height}");
             if (ModSettingsManager.options.Count == 0) output.WriteLine("No Mod Options entries.");
             foreach (var option in ModSettingsManager.options)
                 output.WriteLine($"{option.GetType().Name,-15} [{option.entry.Definition.Section}] {option.entry.Definition.Key} = {option.entry.GetSerializedValue()}");

@@ -58,6 +58,8 @@ namespace CommandItemQueue.Tests
             play.Do("run Hunter", "cube CommandCube LunarCoin.Coin0");
             Assert.Contains("other:LunarCoin", ConfigText(play));
             play.Do("quit");
+            // A new process starts with no categories discovered; Awake reads them back.
+            PickupGroups.LoadDiscovered("");
             play.Start();
             play.Do("run Hunter", "down Tab");
             play.Click("Item Queue");
@@ -105,6 +107,12 @@ namespace CommandItemQueue.Tests
             play.Do("run Hunter nocommand", "down Tab");
             Assert.Contains("Scoreboard open", play.All);
             Assert.False(play.Shows("Item Queue"));
+
+            play.Do("run Hunter");
+            var board = HUD.readOnlyInstanceList[0].scoreboardPanel.GetComponent<CanvasGroup>();
+            Assert.Equal(0f, board.alpha);
+            play.Do("end");
+            Assert.Equal(1f, board.alpha);
         }
 
         [Fact]
@@ -120,7 +128,8 @@ namespace CommandItemQueue.Tests
             CommandItemQueuePlugin.Cfg.SwitchViewKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F2);
             play.Do("press F2");
             Assert.True(play.Shows("Categories"));
-            Assert.True(CommandItemQueuePlugin.Cfg.LastViewWasQueue.Value);
+            play.Do("press F2");
+            Assert.False(CommandItemQueuePlugin.Cfg.LastViewWasQueue.Value);
         }
 
         [Fact]

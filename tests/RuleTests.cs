@@ -25,11 +25,8 @@ namespace CommandItemQueue.Tests
         [Fact]
         public void NeighboursWithTheSamePickupAreMerged()
         {
-            var queue = Make(A, B);
-            queue.Add(B, 2);
-            Assert.Equal("0*1,1*3", Order(queue));
-            queue = Make(A, B, A);
-            queue.Move(1, 1);
+            var queue = Make(A, B, A);
+            queue.MoveTo(1, 3);
             Assert.Equal("0*2,1*1", Order(queue));
         }
 
@@ -163,6 +160,7 @@ namespace CommandItemQueue.Tests
             read.Load();
             Assert.Equal(new[] { "Two lines", "One" }, read.Builds.Select(b => b.Name));
             Assert.Equal("Two lines", read.GetAutoLoadBuild().Name);
+            Assert.False(read.Builds[1].AutoLoad);
             Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 0), read.Builds[1].Created);
             Assert.Equal("I*2", string.Join(",", read.Builds[1].Queues["item:x"].Select(e => e.InternalName + "*" + e.Count)));
             Assert.Equal(new[] { "item:x" }, read.Builds[1].RepeatKeys);

@@ -140,7 +140,8 @@ namespace Game
         private void EndRun()
         {
             if (!Run.instance) { output.WriteLine("[game] No run."); return; }
-            foreach (var go in Object.FindObjectsOfType<GameObject>())
+            // The run ends first, then its scene with the HUD goes.
+            foreach (var go in Object.FindObjectsOfType<GameObject>().OrderBy(g => g.name != "Run"))
                 if (go.name is "Run" or "HUD" or "RunArtifactManager" or "Body" or "EventSystem" or "Cursor") Object.Destroy(go);
             LocalUserManager.localUsers.Clear();
             output.WriteLine("[game] Run ended.");

@@ -38,7 +38,7 @@ namespace CommandItemQueue
         private static bool disabled;
         /// <summary>
         /// The element type the option fields below were resolved for; they are looked up again
-        /// only when the options array's element type changes.
+        /// only when the options array's element type changes or the last lookup failed.
         /// </summary>
         private static Type optionType;
         private static FieldInfo optionPickupField;
@@ -157,6 +157,7 @@ namespace CommandItemQueue
                 if (optionPickupField == null && optionDirectIndexField == null)
                 {
                     Log.Error($"Option type {type} has no pickup index - auto picking cannot work with this game version.");
+                    optionType = null;
                     return false;
                 }
 

@@ -235,7 +235,7 @@ namespace CommandItemQueue
             // UiScale clamped to 0.6–1, never going below 0.2. On 1920 x 1080 with UiScale 0.8:
             // fit = min(1.09, 1.08) = 1.08 and scale = 0.864, which gives a virtual space of about
             // 2222 x 1250 and a top offset of 125.
-            float fit = Mathf.Min(Screen.width / (float)W, Screen.height / (float)H);
+            float fit = Mathf.Min(Screen.width / ReferenceWidth, Screen.height / ReferenceHeight);
             float scale = Mathf.Max(0.2f, fit * Mathf.Clamp(cfg.UiScale.Value, 0.6f, 1f));
             GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(scale, scale, 1f));
 
@@ -297,8 +297,8 @@ namespace CommandItemQueue
 
         private const float BaseSize = 1000f;
         private const float PanelWidth = 1640f;
-        private const float W = 1760f;
-        private const float H = BaseSize;
+        private const float ReferenceWidth = 1760f;
+        private const float ReferenceHeight = BaseSize;
 
         /// <summary>
         /// A press only records what was pressed. The action happens on release in FinishPress,

@@ -283,9 +283,9 @@ namespace CommandItemQueue
                 var tierDef = itemDef ? ItemTierCatalog.GetItemTierDef(itemDef.tier) : null;
                 var token = key.Substring(ItemPrefix.Length);
                 group.DisplayName = KnownTierNames.TryGetValue(token, out var known) ? known : Prettify(token);
-                var known1 = Array.IndexOf(KnownTierOrder, token);
+                var knownOrder = Array.IndexOf(KnownTierOrder, token);
                 // An unknown tier whose enum value is 7 gets 107; without a tier def it gets 100.
-                group.SortOrder = known1 >= 0 ? known1 : 100 + (tierDef ? (int)tierDef.tier : 0);
+                group.SortOrder = knownOrder >= 0 ? knownOrder : 100 + (tierDef ? (int)tierDef.tier : 0);
                 if (tierDef)
                 {
                     // If the lookup throws, the first member's base colour stays.

@@ -86,7 +86,7 @@ namespace CommandItemQueue
         private bool stylesReady;
         private Font gameFont;
         private GUIStyle titleStyle, headerStyle, nameStyle, textStyle, smallStyle, smallWrapStyle, centerStyle, centeredSmall, centeredSmallRed,
-            goldSmallLeft, centeredSmallRedLeft, countStyle, slotNumberStyle, buttonStyle, buttonDarkStyle, tabStyle, tabActiveStyle,
+            goldSmallLeft, redSmallLeft, countStyle, slotNumberStyle, buttonStyle, buttonDarkStyle, tabStyle, tabActiveStyle,
             tooltipTitleStyle, tooltipBodyStyle, tooltipHintStyle, iconFallbackStyle;
         private GUIStyle textFieldStyle;
 
@@ -423,9 +423,9 @@ namespace CommandItemQueue
         {
             var ev = Event.current;
             if (ev.type != EventType.MouseDown || !r.Contains(ev.mousePosition)) return -1;
-            int left0Right1Middle2 = ev.button;
+            int button = ev.button;
             ev.Use();
-            return left0Right1Middle2;
+            return button;
         }
 
         private void DrawDragGhost()
@@ -442,7 +442,7 @@ namespace CommandItemQueue
             // Follows the same rule as FinishPress: inside the strip always places, outside
             // removes only for queue entries.
             string hint = queueViewRect.Contains(outerMouse) ? "Drop to place here" : dragSource == DragSource.Queue ? "Drop outside to remove" : "Drop onto the queue";
-            var hintStyle = dragSource == DragSource.Queue && !queueViewRect.Contains(outerMouse) ? centeredSmallRedLeft : goldSmallLeft;
+            var hintStyle = dragSource == DragSource.Queue && !queueViewRect.Contains(outerMouse) ? redSmallLeft : goldSmallLeft;
             ShadowLabel(new Rect(outerMouse.x + s / 2f + 4f, outerMouse.y - 10f, 260f, 22f), hint, hintStyle);
         }
         #endregion
@@ -454,14 +454,14 @@ namespace CommandItemQueue
             float y = top + 14f;
             int total = plugin.Queues.TotalQueued;
 
-            var leftRect = new Rect(vw / 2f - TabWidth - 4f, y, TabWidth, tabHeight);
-            var rightRect = new Rect(vw / 2f + 4f, y, TabWidth, tabHeight);
+            var leftRect = new Rect(vw / 2f - TabWidth - 4f, y, TabWidth, TabHeight);
+            var rightRect = new Rect(vw / 2f + 4f, y, TabWidth, TabHeight);
 
             if (Tab(leftRect, "Scoreboard", !showQueue)) SetView(false);
             if (Tab(rightRect, total > 0 ? $"Item Queue  ·  {total}" : "Item Queue", showQueue)) SetView(true);
 
             var board = plugin.Scoreboard;
-            var pin = new Rect(rightRect.xMax + 14f, y + 4f, 190f, tabHeight - 8f);
+            var pin = new Rect(rightRect.xMax + 14f, y + 4f, 190f, TabHeight - 8f);
             if (Button(pin, board.Pinned ? "Pinned · Tab closes" : "Keep open", board.Pinned ? ButtonKind.Active : ButtonKind.Normal)) board.SetPinned(!board.Pinned);
         }
 
@@ -903,8 +903,8 @@ namespace CommandItemQueue
 
             var buildList = plugin.Builds.Builds;
             var list = new Rect(area.x + QueueGap, save.yMax + 12f, area.width - 20f, area.yMax - (save.yMax + 12f) - 50f);
-            bool needsScroll = buildList.Count * (buildRowH + buildRowGap) > list.height;
-            var content = new Rect(0f, 0f, list.width - (needsScroll ? 16f : 0f), buildList.Count * (buildRowH + buildRowGap));
+            bool needsScroll = buildList.Count * (BuildRowHeight + BuildRowGap) > list.height;
+            var content = new Rect(0f, 0f, list.width - (needsScroll ? 16f : 0f), buildList.Count * (BuildRowHeight + BuildRowGap));
             bool over = list.Contains(Event.current.mousePosition);
 
             if (buildList.Count == 0)
@@ -917,7 +917,7 @@ namespace CommandItemQueue
             for (int i = 0; i < buildList.Count; i++)
             {
                 var build = buildList[i];
-                var row = new Rect(0f, i * (buildRowH + buildRowGap) + 2f, content.width, buildRowH);
+                var row = new Rect(0f, i * (BuildRowHeight + BuildRowGap) + 2f, content.width, BuildRowHeight);
                 if (row.yMax < buildScroll.y - 4f || row.y > buildScroll.y + list.height + 4f) continue;
 
                 bool isRenaming = ReferenceEquals(renaming, build);
@@ -946,7 +946,7 @@ namespace CommandItemQueue
                 float colW = (row.width - 24f - 12f) / 3f;
                 // The first button row starts 76 above the row bottom and the second 40 above.
                 // With 32-high buttons in a 150-high row, they sit at 74–106 and 110–142.
-                float row1 = row.yMax - RowBtnHeight;
+                float row1 = row.yMax - FirstButtonRowOffset;
                 float row2 = row.yMax - 40f;
 
                 if (isRenaming)
@@ -1433,7 +1433,7 @@ namespace CommandItemQueue
             centeredSmall = Make(13, FontStyle.Normal, TextAnchor.MiddleCenter, Gold);
             centeredSmallRed = Make(12, FontStyle.Normal, TextAnchor.MiddleCenter, Red);
             goldSmallLeft = Make(15, FontStyle.Normal, TextAnchor.MiddleLeft, Gold);
-            centeredSmallRedLeft = Make(15, FontStyle.Normal, TextAnchor.MiddleLeft, Red);
+            redSmallLeft = Make(15, FontStyle.Normal, TextAnchor.MiddleLeft, Red);
 
             countStyle = Make(17, FontStyle.Normal, TextAnchor.UpperRight, White);
             slotNumberStyle = Make(14, FontStyle.Normal, TextAnchor.UpperLeft, Muted);
@@ -1539,7 +1539,7 @@ namespace CommandItemQueue
         }
 
         //button and tab sizes in the window
-        private const float tabHeight = 40f;
+        private const float TabHeight = 40f;
         private const float TabWidth = 250F;
         private const float HeaderButtonHeight = 36f;
         private const float RepeatButtonWidth = 130f;
@@ -1548,11 +1548,11 @@ namespace CommandItemQueue
         private const int BuildNameMaxLength = 48;
 
         //distance of the first button row from the bottom of a build entry
-        private const float RowBtnHeight = 76f;
+        private const float FirstButtonRowOffset = 76f;
 
         //height of a build entry and the space between build entries
-        private const float buildRowH = 150f;
-        private const float buildRowGap = 10f;
+        private const float BuildRowHeight = 150f;
+        private const float BuildRowGap = 10f;
         #endregion
 
         private enum ButtonKind

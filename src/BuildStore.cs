@@ -293,7 +293,7 @@ namespace CommandItemQueue
                     {
                         // HashSet order is not defined, so the written order of repeat keys may
                         // vary.
-                        sb.AppendLine("repeat=" + string.Join(";", new List<string>(build.RepeatKeys).ToArray()));
+                        sb.AppendLine("repeat=" + string.Join(";", build.RepeatKeys));
                     }
 
                     foreach (var pair in build.Queues)
@@ -304,7 +304,7 @@ namespace CommandItemQueue
                             parts.Add(entry.InternalName + "*" + entry.Count);
                         }
 
-                        sb.AppendLine("queue=" + pair.Key + "=" + string.Join(",", parts.ToArray()));
+                        sb.AppendLine("queue=" + pair.Key + "=" + string.Join(",", parts));
                     }
                 }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using RoR2;
@@ -182,7 +181,7 @@ namespace CommandItemQueue
 
         public static string SerializeDiscovered()
         {
-            return string.Join(";", discoveredOtherKeys.ToArray());
+            return string.Join(";", discoveredOtherKeys);
         }
 
         private static void Rebuild()

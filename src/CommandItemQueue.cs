@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BepInEx;
-using HarmonyLib;
 using RoR2;
-using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace CommandItemQueue;
 
